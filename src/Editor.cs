@@ -5,6 +5,8 @@ using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.LowLevel;
 using Zorro.Core;
 using Zorro.Core.CLI;
 using Zorro.UI.Modal;
@@ -174,6 +176,105 @@ internal sealed class Editor : IDisposable {
         if (page == Page.Confirm) Back(); else Decide(Close);
     }
 
+    // One frame of the open editor: keyboard, mouse and gamepad, then the portrait and the page.
+    internal void Input() {
+        if (!CanUse() || Character.localCharacter != owner) { Close(); return; }
+        float now = Time.unscaledTime;
+        bool wasPad = usingPad, compare = false;
+        float turn = 0f;
+
+        Keyboard keyboard = Keyboard.current;
+        if (keyboard != null) {
+            bool shift = keyboard[Key.LeftShift].isPressed || keyboard[Key.RightShift].isPressed;
+            compare = shift;
+            if (keyboard[Key.Tab].wasPressedThisFrame) { usingPad = false; ui.Step(shift ? -1 : 1); }
+            else if (keyboard[Key.Enter].wasPressedThisFrame || keyboard[Key.Space].wasPressedThisFrame) {
+                usingPad = false; Activate(ui.Current);
+            } else if (keyboard[Key.Escape].wasPressedThisFrame) { usingPad = false; Back(); }
+            if (!Open) return;
+        }
+
+        Mouse mouse = Mouse.current;
+        if (mouse != null) {
+            Vector2 point = ui.Position(mouse.position.ReadValue());
+            Vector2 delta = mouse.delta.ReadValue();
+            // A small pointer drift right after pad input doesn't take the help line back.
+            if ((delta.x != 0 || delta.y != 0) && now - lastPadInput > 0.5f) usingPad = false;
+            if (mouse.leftButton.wasPressedThisFrame) {
+                usingPad = false;
+                pressedId = ui.Hit(point)?.Id;
+                dragging = pressedId == null && studio != null && id != null && Portrait.Contains(point);
+            } else if (mouse.leftButton.wasReleasedThisFrame) {
+                // A click is a press and a release over the same key.
+                PassportPage.Target hit = ui.Hit(point);
+                bool click = hit != null && hit.Id == pressedId;
+                pressedId = null; dragging = false;
+                if (click) { Activate(hit); if (!Open) return; }
+            }
+            if (mouse.leftButton.isPressed) {
+                if (pressedId == "compare") compare = true;
+                // Half a degree per pixel of horizontal movement.
+                if (dragging) turn += delta.x * 0.5f;
+            }
+        }
+
+        Gamepad pad = controls.Pad;
+        if (pad != null) {
+            Vector2 stick = pad.leftStick.ReadValue(), look = pad.rightStick.ReadValue();
+            Direction held = padAxis.Read(stick.x, stick.y);
+            // Rows grow downward, so Up moves to a smaller row.
+            var direction = new Vector2Int(
+                (pad[GamepadButton.DpadRight].isPressed ? 1 : 0) - (pad[GamepadButton.DpadLeft].isPressed ? 1 : 0),
+                (pad[GamepadButton.DpadDown].isPressed ? 1 : 0) - (pad[GamepadButton.DpadUp].isPressed ? 1 : 0));
+            if (direction == Vector2Int.zero)
+                direction = held switch {
+                    Direction.Left => new Vector2Int(-1, 0), Direction.Right => new Vector2Int(1, 0),
+                    Direction.Up => new Vector2Int(0, -1), Direction.Down => new Vector2Int(0, 1),
+                    _ => Vector2Int.zero
+                };
+            int shoulder = pad[GamepadButton.RightShoulder].wasPressedThisFrame ? 1
+                : pad[GamepadButton.LeftShoulder].wasPressedThisFrame ? -1 : 0;
+            bool confirm = pad[controls.Confirm.Value].wasPressedThisFrame, back = pad[controls.Back.Value].wasPressedThisFrame,
+                comparePad = pad[controls.Compare.Value].isPressed, rotate = Mathf.Abs(look.x) > 0.2f;
+            if (direction != Vector2Int.zero || shoulder != 0 || confirm || back || comparePad || rotate) {
+                usingPad = true; lastPadInput = now;
+            }
+            // A direction moves once, then repeats while it is held.
+            if (direction != heldDirection) {
+                heldDirection = direction;
+                if (direction != Vector2Int.zero) { ui.Move(direction.x, direction.y); nextMove = now + 0.4f; }
+            } else if (direction != Vector2Int.zero && now >= nextMove) {
+                ui.Move(direction.x, direction.y); nextMove = now + 0.12f;
+            }
+            if (confirm) Activate(ui.Current);
+            else if (back) Back();
+            else if (shoulder != 0 && page == Page.Cosmetics && draft != null)
+                Choose(Category.All[category].Cycle(draft.Values[category], shoulder));
+            if (!Open) return;
+            compare |= comparePad;
+            if (rotate) turn += look.x * controls.Rotation.Value * Time.unscaledDeltaTime;
+        }
+
+        if (compare != comparing) { comparing = compare; Invalidate(); }
+        if (usingPad != wasPad) redraw = true;
+        if (turn != 0f) yaw = Mathf.Repeat(yaw + turn, 360f);
+
+        if (playing && studio != null) {
+            seconds += Time.unscaledDeltaTime;
+            if (!looping && seconds >= studio.Duration) { seconds = studio.Duration; playing = false; redraw = true; }
+        }
+        // At most 30 portraits a second.
+        if (studio != null && id != null && (updateFrame || playing || turn != 0f) && now >= nextFrame) {
+            updateFrame = false;
+            nextFrame = now + 1f / 30f;
+            try { studio.RenderFrame(id, comparing ? baseline : preview, seconds, looping, !controls.FullBody.Value, yaw); }
+            catch (Exception ex) { PreviewFailed(ex); redraw = true; }
+        }
+        // Drawn after the render, so the caption carries the note of the emote just posed.
+        if (redraw) Draw();
+        ui.Scale();
+    }
+
     private void Activate(PassportPage.Target target) {
         if (target == null) return;
         if (controls.Sounds.Value) ui.ClickSound();
@@ -300,9 +401,9 @@ internal sealed class Editor : IDisposable {
                 bool current = index == value;
                 ui.Button("option-" + index, "", x, y, 175, 80, () => Choose(index), current, true, false);
                 if (choice.texture) ui.Picture(choice.texture, x + 62, y + 3, 49, 46,
-                    selected.Type == Customization.Type.Skin_Color ? choice.color : Color.white,
-                    selected.Type == Customization.Type.Eye ? ui.EyeMaterial : null);
-                else if (selected.Type == Customization.Type.Skin_Color) ui.Box("Skin swatch", x + 62, y + 7, 49, 37, choice.color);
+                    selected.Type == Customization.Type.skin ? choice.color : Color.white,
+                    selected.Type == Customization.Type.eyes ? ui.EyeMaterial : null);
+                else if (selected.Type == Customization.Type.skin) ui.Box("Skin swatch", x + 62, y + 7, 49, 37, choice.color);
                 ui.Text(Clean(choice.name), x + 4, y + 46, 167, 32, 18, current ? PassportPage.White : PassportPage.Ink);
             }
             Paging(gridPage, options.Length, 505);
