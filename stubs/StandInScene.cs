@@ -113,6 +113,7 @@ namespace StandIns
             LocalizedText.Table.Clear();
             CustomCommands<CustomCommandType>.Sent.Clear();
             PhotonView.Sent.Clear();
+            PhotonNetwork.CurrentRoom = null;
             PhotonNetwork.IsConnected = true;
             PhotonNetwork.OfflineMode = LoadingScreenHandler.loading = GUIManager.InPauseMenu = false;
             Zorro.UI.Modal.Modal.IsOpen = Zorro.Core.CLI.DebugUIHandler.IsOpen = false;
@@ -236,11 +237,13 @@ namespace StandIns
             for (float t = 0; t < seconds; t += Time.unscaledDeltaTime) Frame();
         }
 
+        // A press for one frame, then the release frame.
         public void Key(Key key)
         {
             Keyboard[key].isPressed = true;
             Frame();
             Keyboard[key].isPressed = false;
+            Frame();
         }
 
         public void PadButton(GamepadButton button)
@@ -248,6 +251,7 @@ namespace StandIns
             Pad[button].isPressed = true;
             Frame();
             Pad[button].isPressed = false;
+            Frame();
         }
 
         private void Point(float x, float y)

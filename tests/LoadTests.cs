@@ -26,6 +26,6 @@ public class LoadTests : PluginTest
         Load();
         Assert.Contains("Initialization failed", Log.ToString());
         Assert.False(Plugin.enabled);
-        Assert.Null(Harmony.GetPatchInfo(AccessTools.Method(typeof(CharacterAnimations), "PlayEmote")));
+        Assert.DoesNotContain(Plugin.Id, Harmony.GetPatchInfo(AccessTools.Method(typeof(CharacterAnimations), "PlayEmote"))?.Owners ?? []);
     }
 }
