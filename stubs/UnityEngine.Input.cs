@@ -73,12 +73,6 @@ namespace UnityEngine.InputSystem
             return device;
         }
 
-        public static void RemoveDevice(InputDevice device)
-        {
-            devices.Remove(device);
-            if (Gamepad.current == device) Gamepad.current = null;
-        }
-
         // Ends the frame: each control's state becomes the one the next frame compares with.
         public static void Update()
         {

@@ -16,7 +16,6 @@ namespace UnityEngine
         public static Vector2 Scale(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
         public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0);
         public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
-        public override string ToString() => $"({x:0.##}, {y:0.##})";
     }
 
     public struct Vector2Int
@@ -59,7 +58,6 @@ namespace UnityEngine
             float sq = normal.sqrMagnitude;
             return sq < 1e-12f ? v : v - normal * (Dot(v, normal) / sq);
         }
-        public override string ToString() => $"({x:0.##}, {y:0.##}, {z:0.##})";
     }
 
     public struct Vector4
@@ -126,7 +124,6 @@ namespace UnityEngine
         public Vector2 max => new(x + width, y + height);
         public Vector2 size => new(width, height);
         public bool Contains(Vector2 p) => p.x >= x && p.x < x + width && p.y >= y && p.y < y + height;
-        public override string ToString() => $"(x:{x:0.#}, y:{y:0.#}, width:{width:0.#}, height:{height:0.#})";
     }
 
     public struct Bounds

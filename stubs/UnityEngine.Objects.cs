@@ -196,7 +196,6 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
 
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
-        public int childCount => children.Count;
         public virtual Vector3 localPosition { get => position3; set => position3 = value; }
 
         public Vector3 position
@@ -229,8 +228,6 @@ namespace UnityEngine
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
 
-        public void SetParent(Transform value) => SetParent(value, true);
-
         public void SetParent(Transform value, bool worldPositionStays)
         {
             Vector3 p = position, s = lossyScale;
@@ -246,8 +243,6 @@ namespace UnityEngine
             }
             if (owner) owner.Sync();
         }
-
-        public Transform GetChild(int index) => children[index];
 
         public bool IsChildOf(Transform other)
         {
