@@ -22,7 +22,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object other) => other is Object o && this == o;
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
-        public override string ToString() => name;
 
         public static void Destroy(Object o)
         {
@@ -335,7 +334,7 @@ namespace UnityEngine
         }
 
         // Calls the behaviour's own message method, as the engine does, logging what it throws.
-        public void Send(string message)
+        internal void Send(string message)
         {
             Type type = GetType();
             if (!messages.TryGetValue((type, message), out MethodInfo method))
