@@ -52,8 +52,7 @@ namespace StandIns
                     new AnimatorControllerParameter { name = "Point X", type = AnimatorControllerParameterType.Float }
                 }
             };
-            new GameObject("EventSystem").AddComponent<EventSystem>();
-            EventSystem.current = UnityEngine.Object.FindAll<EventSystem>()[0];
+            EventSystem.current = new GameObject("EventSystem").AddComponent<EventSystem>();
             BuildCustomization();
             new GameObject("Achievements").AddComponent<AchievementManager>();
             new GameObject("SFX").AddComponent<SFX_Player>();
@@ -70,11 +69,12 @@ namespace StandIns
             PhotonNetwork.CurrentRoom = new Room("Expedition");
 
             var scout = new GameObject("Scout");
-            scout.AddComponent<PhotonView>().Owner = local;
-            scout.GetComponent<PhotonView>().ViewID = 1001;
+            PhotonView view = scout.AddComponent<PhotonView>();
+            view.Owner = local;
+            view.ViewID = 1001;
             Character character = scene.Scout = scout.AddComponent<Character>();
             character.data = scout.AddComponent<CharacterData>();
-            character.refs.view = scout.GetComponent<PhotonView>();
+            character.refs.view = view;
             character.refs.animations = scout.AddComponent<CharacterAnimations>();
             character.refs.customization = scout.AddComponent<CharacterCustomization>();
             character.refs.customization.refs = Rig(scout.transform, material, controller, out character.refs.animator);

@@ -327,7 +327,7 @@ namespace UnityEngine
             if (!this) return;
             bool active = gameObject.activeInHierarchy;
             if (active && !awoken) { awoken = true; Send("Awake"); }
-            bool run = this && isActiveAndEnabled;
+            bool run = isActiveAndEnabled;
             if (run == running) return;
             running = run;
             Send(run ? "OnEnable" : "OnDisable");
