@@ -257,14 +257,14 @@ internal sealed class Editor : IDisposable {
 
         if (compare != comparing) { comparing = compare; Invalidate(); }
         if (usingPad != wasPad) redraw = true;
-        if (turn != 0f) yaw = Mathf.Repeat(yaw + turn, 360f);
+        if (turn != 0f) { yaw = Mathf.Repeat(yaw + turn, 360f); updateFrame = true; }
 
         if (playing && studio != null) {
             seconds += Time.unscaledDeltaTime;
             if (!looping && seconds >= studio.Duration) { seconds = studio.Duration; playing = false; redraw = true; }
         }
         // At most 30 portraits a second.
-        if (studio != null && id != null && (updateFrame || playing || turn != 0f) && now >= nextFrame) {
+        if (studio != null && id != null && (updateFrame || playing) && now >= nextFrame) {
             updateFrame = false;
             nextFrame = now + 1f / 30f;
             try { studio.RenderFrame(id, comparing ? baseline : preview, seconds, looping, !controls.FullBody.Value, yaw); }

@@ -110,6 +110,7 @@ namespace StandIns
             foreach (GameObject g in UnityEngine.Object.FindAll<GameObject>()) UnityEngine.Object.Destroy(g);
             MenuWindow.AllActiveWindows.Clear();
             Chainloader.PluginInfos.Clear();
+            Time.unscaledTime = 0;
             LocalizedText.Table.Clear();
             CustomCommands<CustomCommandType>.Sent.Clear();
             PhotonView.Sent.Clear();
@@ -263,9 +264,11 @@ namespace StandIns
         // Screen pixels, from the bottom left as Unity counts them.
         public void Click(float x, float y) => Drag(x, y, x, y);
 
+        // The pointer reaches the start on a frame of its own, before the press.
         public void Drag(float x1, float y1, float x2, float y2)
         {
             Point(x1, y1);
+            Frame();
             Mouse.leftButton.isPressed = true;
             Frame();
             for (int i = 1; i <= 10 && (x1 != x2 || y1 != y2); i++)

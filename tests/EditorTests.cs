@@ -1,7 +1,10 @@
+using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using StandIns;
+using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;
 using Xunit;
@@ -240,6 +243,19 @@ public class EditorTests : PluginTest
         Scene.Wait(0.2f);
         Sees("Play");
         Assert.DoesNotContain(Label("Pause"), Scene.Describe());
+    }
+
+    [Fact]
+    public void DraggingThePausedPortraitTurnsItHalfADegreeAPixel()
+    {
+        Open();
+        Click("play"); // paused, with the pointer resting on the key
+        Sees("Play");
+        Transform camera = Resources.FindObjectsOfTypeAll<Camera>().Single(c => c.name == "Portrait camera").transform;
+        double Yaw() => Math.Atan2(camera.forward.x, camera.forward.z) * 180 / Math.PI;
+        double before = Yaw();
+        Scene.Drag(600, 300, 700, 300);
+        Assert.Equal(50, (Yaw() - before + 540) % 360 - 180, 2);
     }
 
     [Fact]
