@@ -109,6 +109,8 @@ internal sealed class Editor : IDisposable {
         if (id != null) SelectEmote(id);
         else { draft = null; preview = baseline; page = Page.Emotes; }
         Draw();
+        // Drawn again after the first portrait, so the caption carries its note.
+        redraw = true;
     }
 
     private void SelectEmote(string selected) {

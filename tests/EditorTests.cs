@@ -267,5 +267,8 @@ public class EditorTests : PluginTest
         Click("next");
         Click("emote-11");
         Sees("Ghost", "Outfit preview · motion unavailable on this rig");
+        Scene.Key(Key.F9);
+        Scene.Key(Key.F9); // reopened on the same emote
+        Sees("Ghost", "Outfit preview · motion unavailable on this rig");
     }
 }
