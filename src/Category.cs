@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using UnityEngine;
 using Zorro.Core;
 
 namespace EmotePersonalityOverhaul;

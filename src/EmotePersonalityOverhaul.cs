@@ -1,13 +1,8 @@
-using BepInEx;
 using BepInEx.Configuration;
-using Photon.Pun;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TMPro;
 using UnityEngine;
-using UnityEngine.InputSystem;
-using UnityEngine.UI;
 using Zorro.UI;
 namespace EmotePersonalityOverhaul;
 internal sealed class Preset

@@ -1,15 +1,3 @@
-using System;
-using BepInEx;
-using HarmonyLib;
-using Photon.Pun;
-using TMPro;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.EventSystems;
-using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.UI;
-using Object = UnityEngine.Object;
-
 namespace EmotePersonalityOverhaul;
 
 /// <summary>

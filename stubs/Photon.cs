@@ -3,7 +3,6 @@
 // is recorded and printed.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Photon.Realtime;
 
 namespace Photon.Realtime

@@ -1,6 +1,5 @@
 // The host's part, shared by the example and the tests: lays out a small stand-in game scene,
 // loads plug-ins as BepInEx's chainloader does, runs frames and plays input. Not part of the game.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;

@@ -118,9 +118,3 @@ namespace UnityEngine.InputSystem.LowLevel
         LeftStick, RightStick, LeftShoulder, RightShoulder, Start, Select, LeftTrigger, RightTrigger
     }
 }
-
-namespace UnityEngine.InputSystem.UI
-{
-    // The module that feeds input to the UI; PassportWindow.cs names this namespace.
-    public sealed class InputSystemUIInputModule : EventSystems.UIBehaviour { }
-}
