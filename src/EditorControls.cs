@@ -1,28 +1,28 @@
 using BepInEx.Configuration;
 using UnityEngine.InputSystem;
-using InputLow = UnityEngine.InputSystem.LowLevel.GamepadButton;
+using UnityEngine.InputSystem.LowLevel;
 
 namespace EmotePersonalityOverhaul;
 
 // Controller and editor settings, kept in the BepInEx config file.
 internal sealed class EditorControls {
     internal readonly ConfigEntry<bool> Enabled, RequireModifier, Sounds, FullBody;
-    internal readonly ConfigEntry<InputLow> Open, Modifier, Confirm, Back, Compare;
+    internal readonly ConfigEntry<GamepadButton> Open, Modifier, Confirm, Back, Compare;
     internal readonly ConfigEntry<float> Rotation;
     internal EditorControls(ConfigFile file) {
         Enabled = file.Bind("Controller", "Enabled", true,
             "Enable controller input in the passport editor.");
-        Open = file.Bind("Controller", "OpenButton", InputLow.RightStick,
+        Open = file.Bind("Controller", "OpenButton", GamepadButton.RightStick,
             "Click to open/close, with the modifier if enabled.");
         RequireModifier = file.Bind("Controller", "RequireModifier", true,
             "Require the modifier to open/close using the gamepad shortcut.");
-        Modifier = file.Bind("Controller", "Modifier", InputLow.LeftTrigger,
+        Modifier = file.Bind("Controller", "Modifier", GamepadButton.LeftTrigger,
             "Hold this before pressing OpenButton.");
-        Confirm = file.Bind("Controller", "Confirm", InputLow.South,
+        Confirm = file.Bind("Controller", "Confirm", GamepadButton.South,
             "Activate the focused control.");
-        Back = file.Bind("Controller", "Back", InputLow.East,
+        Back = file.Bind("Controller", "Back", GamepadButton.East,
             "Return to the previous page or close.");
-        Compare = file.Bind("Controller", "Compare", InputLow.West,
+        Compare = file.Bind("Controller", "Compare", GamepadButton.West,
             "Hold to compare your normal passport appearance.");
         Rotation = file.Bind("Controller", "RotationSpeed", 110f,
             new ConfigDescription("Degrees per second on the right stick.", new AcceptableValueRange<float>(20, 360)));
