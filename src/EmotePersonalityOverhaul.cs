@@ -206,8 +206,8 @@ internal sealed class ScoutModel : IDisposable
             refs.thirdEye = Bone(src.thirdEye.transform).gameObject;
             // The third-eye renderers are copied so they exist under the cloned third eye, even
             // though refs holds no field for them.
-            foreach (Renderer unused in src.thirdEye.GetComponentsInChildren<Renderer>(true))
-                Mesh(unused);
+            foreach (Renderer renderer in src.thirdEye.GetComponentsInChildren<Renderer>(true))
+                Mesh(renderer);
         }
         catch
         {

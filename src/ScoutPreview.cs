@@ -123,15 +123,15 @@ internal sealed class ScoutPreview : IDisposable
             foreach (var renderer in rig.GetComponentsInChildren<Renderer>(true))
                 layers |= 1 << renderer.gameObject.layer;
             // Make the main renderer and its parents active and visible.
-            var sourceRenderer = dummy.refs.mainRenderer;
+            var mainRenderer = dummy.refs.mainRenderer;
             // Activate the whole parent chain up to the stage, or the renderer stays hidden.
-            for (var child = sourceRenderer.transform; child != stage.transform; child = child.parent)
+            for (var child = mainRenderer.transform; child != stage.transform; child = child.parent)
                 child.gameObject.SetActive(true);
-            sourceRenderer.enabled = true;
-            sourceRenderer.forceRenderingOff = false;
+            mainRenderer.enabled = true;
+            mainRenderer.forceRenderingOff = false;
             // A shadows-only renderer would draw no visible pixels.
-            if (sourceRenderer.shadowCastingMode == ShadowCastingMode.ShadowsOnly)
-                sourceRenderer.shadowCastingMode = ShadowCastingMode.On;
+            if (mainRenderer.shadowCastingMode == ShadowCastingMode.ShadowsOnly)
+                mainRenderer.shadowCastingMode = ShadowCastingMode.On;
             // Keeps skinned bounds tracking the pose, since this rig is never in a visible camera.
             foreach (var deform in rig.GetComponentsInChildren<SkinnedMeshRenderer>(true))
                 deform.updateWhenOffscreen = true;
@@ -170,7 +170,7 @@ internal sealed class ScoutPreview : IDisposable
             var sourceCam = passport ? passport.dummyCamera : null;
             // Use the passport camera's mask only if that camera can see the body's layer, and
             // restrict it to the clone's layers either way.
-            camera.cullingMask = sourceCam && (sourceCam.cullingMask & (1 << sourceRenderer.gameObject.layer)) != 0
+            camera.cullingMask = sourceCam && (sourceCam.cullingMask & (1 << mainRenderer.gameObject.layer)) != 0
                 ? sourceCam.cullingMask & layers : layers;
             MatchPassportRenderer(sourceCam);
             camera.clearFlags = CameraClearFlags.SolidColor; camera.allowHDR = false; camera.allowMSAA = false;
