@@ -131,7 +131,7 @@ internal static class PgiReplay
 
 [BepInPlugin(Id, "Emote Personality Overhaul", "0.2.2")]
 [BepInDependency(PgiId, BepInDependency.DependencyFlags.SoftDependency)]
-[BepInIncompatibility("IxriVik.EmotePresence")]
+[BepInIncompatibility(LegacySettings.PreviousId)]
 public sealed class Plugin : BaseUnityPlugin
 {
     internal const string Id = "IxriVik.EmotePersonalityOverhaul";
@@ -163,7 +163,7 @@ public sealed class Plugin : BaseUnityPlugin
     {
         try
         {
-            string baseName = Path.Combine(Paths.ConfigPath, "IxriVik.EmotePresence");
+            string baseName = Path.Combine(Paths.ConfigPath, LegacySettings.PreviousId);
             // Config has already read its file, so Reload must run before the Bind calls below for
             // the imported values to take effect.
             if (LegacySettings.Import(baseName + ".cfg", Config.ConfigFilePath))
@@ -432,7 +432,7 @@ internal static class PortraitFaceMaterials
 
 internal sealed class Presence
 {
-    private const string PlayDead = "A_Scout_Emote_PlayDead";
+    internal const string PlayDead = "A_Scout_Emote_PlayDead";
     private readonly System.Action<CharacterCustomization, PersistentPlayerData> render;
     private readonly AccessTools.FieldRef<CharacterAnimations, bool> emoting;
     private readonly BepInEx.Logging.ManualLogSource log;

@@ -325,7 +325,7 @@ internal sealed class ScoutPreview : IDisposable
                 animation = id; stateHash = 0; clip = null; Note = null;
                 // Reset to the bind pose before looking up the new emote.
                 anim.Rebind(); pose.Prepare(false); anim.Update(0f);
-                if (id == "A_Scout_Emote_PlayDead")
+                if (id == Presence.PlayDead)
                     Note = "Play Dead uses in-game physics · outfit preview";
                 else
                 {
