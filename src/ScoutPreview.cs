@@ -329,23 +329,23 @@ internal sealed class ScoutPreview : IDisposable
                     Note = "Play Dead uses in-game physics · outfit preview";
                 else
                 {
-                // Try the full layer path first, then the bare state name.
-                int hash = Animator.StringToHash(anim.GetLayerName(0) + "." + id);
-                if (!anim.HasState(0, hash)) hash = Animator.StringToHash(id);
-                if (anim.HasState(0, hash))
-                {
-                    stateHash = hash; pose.Prepare(true);
-                    anim.Play(hash, 0, 0f); anim.Update(0f);
-                    // Floor of 0.05 seconds keeps the division by Duration below finite.
-                    Duration = Mathf.Max(.05f, anim.GetCurrentAnimatorStateInfo(0).length);
-                }
-                else
-                {
-                    // Fall back to sampling the controller's clip of that name.
-                    clip = anim.runtimeAnimatorController.animationClips.FirstOrDefault(c => c && c.name == id);
-                    if (clip) Duration = Mathf.Max(.05f, clip.length);
-                    else Note = "Outfit preview · motion unavailable on this rig";
-                }
+                    // Try the full layer path first, then the bare state name.
+                    int hash = Animator.StringToHash(anim.GetLayerName(0) + "." + id);
+                    if (!anim.HasState(0, hash)) hash = Animator.StringToHash(id);
+                    if (anim.HasState(0, hash))
+                    {
+                        stateHash = hash; pose.Prepare(true);
+                        anim.Play(hash, 0, 0f); anim.Update(0f);
+                        // Floor of 0.05 seconds keeps the division by Duration below finite.
+                        Duration = Mathf.Max(.05f, anim.GetCurrentAnimatorStateInfo(0).length);
+                    }
+                    else
+                    {
+                        // Fall back to sampling the controller's clip of that name.
+                        clip = anim.runtimeAnimatorController.animationClips.FirstOrDefault(c => c && c.name == id);
+                        if (clip) Duration = Mathf.Max(.05f, clip.length);
+                        else Note = "Outfit preview · motion unavailable on this rig";
+                    }
                 }
             }
             pose.Prepare(stateHash != 0 || clip);
