@@ -340,11 +340,11 @@ public sealed class Plugin : BaseUnityPlugin
             if (!master.Value || LoadingScreenHandler.loading ||
                 !Presence.Owned(Character.localCharacter))
             { if (editor.Open) editor.Close(); return; }
-            bool committed = editorControls.Toggle();
-            if (Pressed(keyboard, menuKey.Value) || committed)
+            bool fromPad = editorControls.Toggle();
+            if (Pressed(keyboard, menuKey.Value) || fromPad)
             {
                 if (editor.Open) editor.RequestClose();
-                else { presence.Restore("preset editor"); editor.Show(committed); }
+                else { presence.Restore("preset editor"); editor.Show(fromPad); }
             }
             else if (editor.Open) editor.Input();
         }
